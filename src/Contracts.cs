@@ -45,3 +45,9 @@ internal record CapabilityInfo(
     [property: JsonPropertyName("sponsor_company_id")] string SponsorCompanyId,
     [property: JsonPropertyName("renew_date")] DateOnly RenewDate
 );
+
+internal record RemoteDeviceInfo(
+    [property: JsonPropertyName("device_uuid")] string DeviceUuid,
+    [property: JsonPropertyName("display_name")] string DisplayName,
+    [property: JsonPropertyName("current_rust_desk_id")] string? CurrentRustDeskId
+);

@@ -1,0 +1,25 @@
+// Stand-in for System.DateOnly, which net48 lacks: a date without time, read and written as yyyy-MM-dd.
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace System;
+
+[JsonConverter(typeof(DateOnlyJsonConverter))]
+internal readonly record struct DateOnly(int Year, int Month, int Day)
+{
+    public override string ToString() => $"{Year:D4}-{Month:D2}-{Day:D2}";
+}
+
+internal sealed class DateOnlyJsonConverter : JsonConverter<DateOnly>
+{
+    public override DateOnly Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+    {
+        if (!DateTime.TryParseExact(reader.GetString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
+            throw new JsonException("Expected a date as yyyy-MM-dd.");
+        return new DateOnly(d.Year, d.Month, d.Day);
+    }
+
+    public override void Write(Utf8JsonWriter writer, DateOnly value, JsonSerializerOptions options) =>
+        writer.WriteStringValue(value.ToString());
+}
