@@ -3,9 +3,6 @@ namespace PeltaNia.Client.WinForms;
 /// <summary>The launcher window; its controls are built in code.</summary>
 internal sealed class MainForm : Form
 {
-    private static readonly string AppDir = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenraLio");
-
     internal readonly string DeviceUuid = LoadDeviceUuid();
     internal readonly Label StatusLine = new() { Width = 380, Height = 32 }, CapabilityLine = new() { Width = 380 };
     internal readonly TextBox CompanyIdBox = new(), JoinPinBox = new();
@@ -34,12 +31,13 @@ internal sealed class MainForm : Form
 
     private static string LoadDeviceUuid()
     {
-        var path = Path.Combine(AppDir, "device-uuid.txt");
-        if (File.Exists(path)) return File.ReadAllText(path).Trim();
-        Directory.CreateDirectory(AppDir);
-        var uuid = Guid.NewGuid().ToString();
-        File.WriteAllText(path, uuid);
-        return uuid;
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ZenraLio", "device-uuid.txt");
+        if (!File.Exists(path))
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllText(path, Guid.NewGuid().ToString());
+        }
+        return File.ReadAllText(path).Trim();
     }
 
     // Failures of the server calls are shown; anything else is left to Program's crash handlers.
@@ -108,31 +106,27 @@ internal sealed class MainForm : Form
     private void Adopt(string? password)
     {
         if (EnginePasswordStore.AdoptFromServer(password ?? "") && !EngineSetup.RelaunchElevated(password!.Trim()))
-            StatusLine.Text = "The engine did not take the new connect password.";
+            StatusLine.Text = "The engine refused the new connect password.";
     }
 
     private async Task ConnectAsync()
     {
         if (DeviceList.SelectedIndex < 0)
         {
-            StatusLine.Text = "Choose a device to connect to.";
+            StatusLine.Text = "Choose a device first.";
             return;
         }
         var target = devices[DeviceList.SelectedIndex];
         var decision = await api.ValidateSessionAsync(
             new SessionValidationRequest(DeviceUuid, target.DeviceUuid, companies[CompanyList.SelectedIndex].Id));
         if (!decision.Allowed)
-        {
             StatusLine.Text = "Not allowed: " + decision.Reason;
-            return;
-        }
-        var password = await api.GetConnectPasswordAsync(target.DeviceUuid);
-        if (target.CurrentRustDeskId == null || password == null)
-        {
+        else if (target.CurrentRustDeskId == null || await api.GetConnectPasswordAsync(target.DeviceUuid) is not { } password)
             StatusLine.Text = $"{target.DisplayName} has no engine ID or connect password yet.";
-            return;
+        else
+        {
+            EngineSetup.Connect(target.CurrentRustDeskId, password);
+            StatusLine.Text = "Connecting to " + target.DisplayName;
         }
-        EngineSetup.Connect(target.CurrentRustDeskId, password);
-        StatusLine.Text = "Connecting to " + target.DisplayName;
     }
 }

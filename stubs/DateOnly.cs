@@ -16,7 +16,7 @@ internal sealed class DateOnlyJsonConverter : JsonConverter<DateOnly>
     public override DateOnly Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         if (!DateTime.TryParseExact(reader.GetString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
-            throw new JsonException("Expected a date as yyyy-MM-dd.");
+            throw new JsonException("Not a yyyy-MM-dd date.");
         return new DateOnly(d.Year, d.Month, d.Day);
     }
 

@@ -8,14 +8,13 @@ using ZenraLio.Stubs;
 
 namespace ZenraLio.Tests;
 
-// One class, so the tests run one at a time: they share the server stand-in and the program's static stores.
+// One class, so that the tests, which share the server stand-in and the static stores, run one at a time.
 public class LauncherTests
 {
-    static readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), Engine = Path.Combine(Root, "engine");
-    static readonly string Url;
+    static readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), Engine = Path.Combine(Root, "engine"), Url;
     static readonly ZenraLioServer Server;
     static readonly HttpClient Http = new();
-    // Mono's WinForms posts every await continuation to the thread of its first control, so all forms live on one thread.
+    // Mono's WinForms runs each await continuation on the thread of its first control, so all forms live there.
     static readonly BlockingCollection<Action> UiWork = new();
 
     static LauncherTests()
@@ -25,35 +24,37 @@ public class LauncherTests
         Url = $"http://localhost:{((IPEndPoint)free.LocalEndpoint).Port}/";
         free.Stop();
         Directory.CreateDirectory(Engine);
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Root);
-        Environment.SetEnvironmentVariable("RUSTDESK_STATE", Engine);
-        Environment.SetEnvironmentVariable("ZENRALIO_ENGINE", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/rustdesk")));
-        Environment.SetEnvironmentVariable("ZENRALIO_API", Url);
+        foreach (var (name, value) in new[] { ("XDG_DATA_HOME", Root), ("RUSTDESK_STATE", Engine), ("ZENRALIO_API", Url),
+            ("ZENRALIO_ENGINE", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/rustdesk"))) })
+            Environment.SetEnvironmentVariable(name, value);
         (Server = new(Url, Path.Combine(AppContext.BaseDirectory, "companies.json"))).Start();
         new Thread(() => { foreach (var work in UiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true }.Start();
     }
 
-    static void Ui(Action test)
+    // Opens the window on the UI thread, joins the company unless told not to, and runs the test there.
+    static void Ui(Action<MainForm> test, bool join = true)
     {
-        Exception? error = null;
-        using var done = new ManualResetEventSlim();
-        UiWork.Add(() => { try { test(); } catch (Exception e) { error = e; } done.Set(); });
-        done.Wait();
-        if (error != null) throw error;
+        var done = new TaskCompletionSource<bool>();
+        UiWork.Add(() =>
+        {
+            try
+            {
+                using var form = new MainForm();
+                form.Show();
+                Until(() => form.StatusLine.Text != "" || form.CompanyList.Items.Count > 0);
+                if (join) Join(form, "acme", "4321");
+                test(form);
+                done.SetResult(true);
+            }
+            catch (Exception e) { done.SetException(e); }
+        });
+        done.Task.GetAwaiter().GetResult();
     }
 
     static void Until(Func<bool> done)
     {
-        for (var end = DateTime.Now.AddSeconds(30); !done(); Thread.Sleep(10))
-        {
-            Assert.True(DateTime.Now < end, "timed out");
-            Application.DoEvents();
-        }
+        for (var end = DateTime.Now.AddSeconds(30); !done(); Application.DoEvents()) Assert.True(DateTime.Now < end, "timed out");
     }
-
-    static string Read(string file) => File.Exists(Path.Combine(Engine, file)) ? File.ReadAllText(Path.Combine(Engine, file)).Trim() : "";
-
-    static void Post(string path, string json) => Http.PostAsync(Url + path, new StringContent(json)).Result.EnsureSuccessStatusCode();
 
     static void Click(MainForm form, Button button)
     {
@@ -62,19 +63,18 @@ public class LauncherTests
         Until(() => form.StatusLine.Text != "");
     }
 
-    // Opens the window and, given a company, joins it with the Join button.
-    static MainForm Open(string? companyId = null, string pin = "4321")
+    static void Join(MainForm form, string companyId, string pin)
     {
-        var form = new MainForm();
-        form.Show();
-        Until(() => form.StatusLine.Text != "" || form.CompanyList.Items.Count > 0);
         form.CompanyIdBox.Text = companyId;
         form.JoinPinBox.Text = pin;
-        if (companyId != null) Click(form, form.JoinButton);
-        return form;
+        Click(form, form.JoinButton);
     }
 
-    // A second PC joins with a plain POST, so that this PC's token file stays its own.
+    static string Read(string file) => File.Exists(Path.Combine(Engine, file)) ? File.ReadAllText(Path.Combine(Engine, file)).Trim() : "";
+
+    static void Post(string path, string json) => Http.PostAsync(Url + path, new StringContent(json)).Result.EnsureSuccessStatusCode();
+
+    // Another PC joins with a plain POST, so that the token file stays this PC's.
     static string OtherPc(string name)
     {
         var uuid = Guid.NewGuid().ToString();
@@ -83,30 +83,19 @@ public class LauncherTests
     }
 
     [Fact]
-    public void StartListsTheJoinedCompany() => Ui(() =>
+    public void JoinNeedsAKnownCompanyAndTheRightPinAndTheStartListsTheCompany()
     {
-        Open("acme").Dispose();
-        using var form = Open();
-        Assert.Equal("Acme Ltd (active)", form.CompanyList.Items[0]);
-    });
-
-    [Fact]
-    public void JoinNeedsTheRightPin() => Ui(() =>
-    {
-        using var form = Open("acme", "0000");
-        Assert.Equal("Wrong join PIN.", form.StatusLine.Text);
-        form.JoinPinBox.Text = "4321";
-        Click(form, form.JoinButton);
-        Assert.Equal("Acme Ltd (active)", form.CompanyList.Items[0]);
-        Assert.NotEmpty(DeviceTokenStore.Read());
-    });
-
-    [Fact]
-    public void JoinShowsTheServersReasonForAnUnknownCompany() => Ui(() =>
-    {
-        using var form = Open("nowhere");
-        Assert.Contains("Unknown company 'nowhere'", form.StatusLine.Text);
-    });
+        Ui(form =>
+        {
+            Join(form, "nowhere", "4321");
+            Assert.Contains("Unknown company 'nowhere'", form.StatusLine.Text);
+            Join(form, "acme", "0000");
+            Assert.Equal("Wrong join PIN.", form.StatusLine.Text);
+            Join(form, "acme", "4321");
+            Assert.NotEmpty(DeviceTokenStore.Read());
+        }, false);
+        Ui(form => Assert.Equal("Acme Ltd (active)", form.CompanyList.Items[0]), false);
+    }
 
     [Fact]
     public void SetupEngineAppliesTheGivenOrTheStoredPassword()
@@ -121,42 +110,38 @@ public class LauncherTests
     }
 
     [Fact]
-    public void CompanyViewListsOtherPcsAndSyncsTheEngineId() => Ui(() =>
+    public void CompanyViewListsOtherPcsAndKeepsTheEngineInStep()
     {
         var other = OtherPc("Second");
-        using var form = Open("acme");
-        File.WriteAllText(Path.Combine(Engine, "id"), "987654321");
-        form.RefreshButton.PerformClick();
-        Until(() => form.DeviceList.Items.Contains("Second - online")
-            && Http.GetStringAsync($"{Url}api/launcher/{other}/company/acme").Result.Contains("987654321"));
-    });
+        Ui(form =>
+        {
+            File.WriteAllText(Path.Combine(Engine, "id"), "987654321");
+            Post($"api/device/{form.DeviceUuid}/connect-password", """{"connect_password":"from-server"}""");
+            form.RefreshButton.PerformClick();
+            Until(() => form.DeviceList.Items.Contains("Second - online") && Read("password") == "from-server"
+                && Http.GetStringAsync($"{Url}api/launcher/{other}/company/acme").Result.Contains("987654321"));
+        });
+    }
 
     [Fact]
-    public void RefreshAppliesTheServersConnectPasswordToTheEngine() => Ui(() =>
-    {
-        using var form = Open("acme");
-        Post($"api/device/{form.DeviceUuid}/connect-password", """{"connect_password":"from-server"}""");
-        form.RefreshButton.PerformClick();
-        Until(() => Read("password") == "from-server");
-    });
-
-    [Fact]
-    public void ConnectNeedsBothCapabilitiesThenStartsTheEngine() => Ui(() =>
+    public void ConnectNeedsBothCapabilitiesThenStartsTheEngine()
     {
         var target = OtherPc("Target");
-        // A new window after the join has one list load in flight, which a selection then outlives.
-        Open("acme").Dispose();
-        using var form = Open();
-        Until(() => form.DeviceList.Items.Contains("Target - online"));
-        form.DeviceList.SelectedItem = "Target - online";
-        Click(form, form.ConnectButton);
-        Assert.Equal("Not allowed: This device has no view capability.", form.StatusLine.Text);
-        Assert.Equal("", Read("connections.log"));
-        Server.Grant("acme", form.DeviceUuid, "view", DateTime.Today);
-        Server.Grant("acme", target, "be_viewed", DateTime.Today);
-        Click(form, form.ConnectButton);
-        Until(() => Read("connections.log") == "Target-id Target-pw");
-    });
+        // A window opened after the join loads the list once, so the selection stays.
+        Ui(_ => { });
+        Ui(form =>
+        {
+            Until(() => form.DeviceList.Items.Contains("Target - online"));
+            form.DeviceList.SelectedItem = "Target - online";
+            Click(form, form.ConnectButton);
+            Assert.Equal("Not allowed: This device has no view capability.", form.StatusLine.Text);
+            Assert.Equal("", Read("connections.log"));
+            Server.Grant("acme", form.DeviceUuid, "view", DateTime.Today);
+            Server.Grant("acme", target, "be_viewed", DateTime.Today);
+            Click(form, form.ConnectButton);
+            Until(() => Read("connections.log") == "Target-id Target-pw");
+        }, false);
+    }
 
     [Fact]
     public async Task ApiCallsOnUnknownDevicesAndCompaniesDegrade()
@@ -185,8 +170,7 @@ public class LauncherTests
     public void CapabilityRenewDateIsAnIsoDateOnly()
     {
         var options = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
-        CapabilityInfo? Parse(string date) => JsonSerializer.Deserialize<CapabilityInfo>(
-            $$"""{"device_uuid":"d","capability_type":"view","sponsor_company_id":"acme","renew_date":"{{date}}"}""", options);
+        CapabilityInfo? Parse(string date) => JsonSerializer.Deserialize<CapabilityInfo>($$"""{"renew_date":"{{date}}"}""", options);
         Assert.Equal("2025-01-31", Parse("2025-01-31")!.RenewDate.ToString());
         Assert.Throws<JsonException>(() => Parse("2025-01-31T10:00:00"));
     }
