@@ -46,8 +46,4 @@ internal record CapabilityInfo(
     [property: JsonPropertyName("renew_date")] DateOnly RenewDate
 );
 
-internal record RemoteDeviceInfo(
-    [property: JsonPropertyName("device_uuid")] string DeviceUuid,
-    [property: JsonPropertyName("display_name")] string DisplayName,
-    [property: JsonPropertyName("current_rust_desk_id")] string? CurrentRustDeskId
-);
+internal record RemoteDeviceInfo(string DeviceUuid, string DisplayName, string? CurrentRustDeskId);

@@ -38,15 +38,9 @@ internal record ConnectPasswordResult(
     [property: JsonPropertyName("connect_password")] string? ConnectPassword
 );
 
-internal record SessionValidationRequest(
-    [property: JsonPropertyName("viewer_device_uuid")] string ViewerDeviceUuid,
-    [property: JsonPropertyName("target_device_uuid")] string TargetDeviceUuid,
-    [property: JsonPropertyName("company_id")] string CompanyId
-);
+// Names without attributes map to snake_case through the serializer's policy, as above.
+internal record SessionValidationRequest(string ViewerDeviceUuid, string TargetDeviceUuid, string CompanyId);
 
 internal record SessionValidationDecision(bool Allowed, string? Reason);
 
-internal record RustDeskIdUpdate(
-    [property: JsonPropertyName("old_id")] string? OldId,
-    [property: JsonPropertyName("new_id")] string NewId
-);
+internal record RustDeskIdUpdate(string? OldId, string NewId);

@@ -1,6 +1,6 @@
 namespace PeltaNia.Client.WinForms;
 
-/// <summary>The per-PC token that the server hands out on register, beside the engine password.</summary>
+/// <summary>The per-PC token that the server hands out on register.</summary>
 internal static class DeviceTokenStore
 {
     private static readonly string TokenPath = Path.Combine(

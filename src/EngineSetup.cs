@@ -17,40 +17,25 @@ internal static class EngineSetup
 
     public static bool RelaunchElevated(string password)
     {
-        var info = new ProcessStartInfo(typeof(Program).Assembly.Location, $"--setup-engine \"{password}\"")
-        {
-            UseShellExecute = true,
-            Verb = "runas"
-        };
         try
         {
-            using var process = Process.Start(info)!;
+            using var process = Process.Start(new ProcessStartInfo(typeof(Program).Assembly.Location, $"--setup-engine \"{password}\"")
+                { UseShellExecute = true, Verb = "runas" })!;
             process.WaitForExit();
             return process.ExitCode == 0;
         }
-        catch (Win32Exception)
-        {
-            // The user refused the elevation prompt.
-            return false;
-        }
+        // The user refused the elevation prompt.
+        catch (Win32Exception) { return false; }
     }
 
-    public static string? GetId()
-    {
-        var id = Run("--get-id", out var output) == 0 ? output.Trim() : "";
-        return id.Length > 0 ? id : null;
-    }
+    public static string? GetId() => Run("--get-id", out var output) == 0 && output.Trim() != "" ? output.Trim() : null;
 
     public static void Connect(string rustDeskId, string password) =>
         Process.Start(new ProcessStartInfo(EnginePath, $"--connect {rustDeskId} --password \"{password}\"") { UseShellExecute = false })?.Dispose();
 
     private static int Run(string arguments, out string output)
     {
-        using var process = Process.Start(new ProcessStartInfo(EnginePath, arguments)
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true
-        })!;
+        using var process = Process.Start(new ProcessStartInfo(EnginePath, arguments) { UseShellExecute = false, RedirectStandardOutput = true })!;
         output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         return process.ExitCode;

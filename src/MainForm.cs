@@ -18,10 +18,9 @@ internal sealed class MainForm : Form
         Text = "ZenraLio";
         ClientSize = new(400, 480);
         api = new ZenraLioApi(Environment.GetEnvironmentVariable("ZENRALIO_API") ?? "http://localhost:5080/", DeviceUuid);
-        var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        var panel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, Parent = this };
         panel.Controls.AddRange([StatusLine, new Label { Text = "Company ID" }, CompanyIdBox, new Label { Text = "Join PIN" }, JoinPinBox,
             JoinButton, CompanyList, RefreshButton, CapabilityLine, DeviceList, ConnectButton]);
-        Controls.Add(panel);
         Load += async (_, _) => await Run(LoadCompaniesAsync);
         JoinButton.Click += async (_, _) => await Run(JoinAsync);
         CompanyList.SelectedIndexChanged += async (_, _) => await Run(ShowCompanyAsync);

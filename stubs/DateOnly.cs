@@ -1,4 +1,4 @@
-// Stand-in for System.DateOnly, which net48 lacks: a date without time, read and written as yyyy-MM-dd.
+// Stand-in for System.DateOnly, which net48 lacks: a date without time, read and written as yyyy-MM-dd only.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -13,13 +13,9 @@ internal readonly record struct DateOnly(int Year, int Month, int Day)
 
 internal sealed class DateOnlyJsonConverter : JsonConverter<DateOnly>
 {
-    public override DateOnly Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-    {
-        if (!DateTime.TryParseExact(reader.GetString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
-            throw new JsonException("Not a yyyy-MM-dd date.");
-        return new DateOnly(d.Year, d.Month, d.Day);
-    }
+    public override DateOnly Read(ref Utf8JsonReader reader, Type type, JsonSerializerOptions options) =>
+        DateTime.TryParseExact(reader.GetString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
+            ? new(d.Year, d.Month, d.Day) : throw new JsonException("Not a yyyy-MM-dd date.");
 
-    public override void Write(Utf8JsonWriter writer, DateOnly value, JsonSerializerOptions options) =>
-        writer.WriteStringValue(value.ToString());
+    public override void Write(Utf8JsonWriter writer, DateOnly value, JsonSerializerOptions options) => writer.WriteStringValue(value.ToString());
 }

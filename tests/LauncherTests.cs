@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
+using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using PeltaNia.Client.WinForms;
@@ -8,13 +9,12 @@ using ZenraLio.Stubs;
 
 namespace ZenraLio.Tests;
 
-// One class, so that the tests, which share the server stand-in and the static stores, run one at a time.
+// One class: the tests share the server stand-in and the static stores, so they run one at a time.
 public class LauncherTests
 {
-    static readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), Engine = Path.Combine(Root, "engine"), Url;
+    static readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), Url;
     static readonly ZenraLioServer Server;
     static readonly HttpClient Http = new();
-    // Mono's WinForms runs each await continuation on the thread of its first control, so all forms live there.
     static readonly BlockingCollection<Action> UiWork = new();
 
     static LauncherTests()
@@ -23,15 +23,14 @@ public class LauncherTests
         free.Start();
         Url = $"http://localhost:{((IPEndPoint)free.LocalEndpoint).Port}/";
         free.Stop();
-        Directory.CreateDirectory(Engine);
-        foreach (var (name, value) in new[] { ("XDG_DATA_HOME", Root), ("RUSTDESK_STATE", Engine), ("ZENRALIO_API", Url),
+        foreach (var (name, value) in new[] { ("XDG_DATA_HOME", Root), ("RUSTDESK_STATE", Root), ("ZENRALIO_API", Url),
             ("ZENRALIO_ENGINE", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/rustdesk"))) })
             Environment.SetEnvironmentVariable(name, value);
         (Server = new(Url, Path.Combine(AppContext.BaseDirectory, "companies.json"))).Start();
+        // Mono's WinForms runs each await continuation on its first control's thread, so all forms live on this one.
         new Thread(() => { foreach (var work in UiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true }.Start();
     }
 
-    // Opens the window on the UI thread, joins the company unless told not to, and runs the test there.
     static void Ui(Action<MainForm> test, bool join = true)
     {
         var done = new TaskCompletionSource<bool>();
@@ -70,15 +69,15 @@ public class LauncherTests
         Click(form, form.JoinButton);
     }
 
-    static string Read(string file) => File.Exists(Path.Combine(Engine, file)) ? File.ReadAllText(Path.Combine(Engine, file)).Trim() : "";
+    static string Read(string file) => File.Exists(file = Path.Combine(Root, file)) ? File.ReadAllText(file).Trim() : "";
 
-    static void Post(string path, string json) => Http.PostAsync(Url + path, new StringContent(json)).Result.EnsureSuccessStatusCode();
+    static void Post(string path, object body) => Http.PostAsync(Url + path, JsonContent.Create(body)).Result.EnsureSuccessStatusCode();
 
     // Another PC joins with a plain POST, so that the token file stays this PC's.
     static string OtherPc(string name)
     {
         var uuid = Guid.NewGuid().ToString();
-        Post("api/device/register", $$"""{"company_id":"acme","device_uuid":"{{uuid}}","display_name":"{{name}}","rustdesk_id":"{{name}}-id","connect_password":"{{name}}-pw","join_pin":"4321"}""");
+        Post("api/device/register", new DeviceRegistrationRequest("acme", uuid, name, name + "-id", name + "-pw", "4321"));
         return uuid;
     }
 
@@ -100,13 +99,17 @@ public class LauncherTests
     [Fact]
     public void SetupEngineAppliesTheGivenOrTheStoredPassword()
     {
-        foreach (var (args, password) in new[] { ("abc", "abc"), ("", EnginePasswordStore.ReadOrCreate()) })
+        EnginePasswordStore.ReadOrCreate();
+        // A blank stored password is replaced by a new one.
+        File.WriteAllText(Path.Combine(Root, "ZenraLio", "engine-password.txt"), " ");
+        foreach (var args in new[] { "abc", "" })
         {
             using var setup = Process.Start(typeof(MainForm).Assembly.Location, "--setup-engine " + args);
             setup.WaitForExit();
             Assert.Equal(0, setup.ExitCode);
-            Assert.Equal(password, Read("password"));
+            Assert.Equal(args == "" ? EnginePasswordStore.ReadOrCreate() : args, Read("password"));
         }
+        Assert.Equal(14, Read("password").Length);
     }
 
     [Fact]
@@ -115,8 +118,8 @@ public class LauncherTests
         var other = OtherPc("Second");
         Ui(form =>
         {
-            File.WriteAllText(Path.Combine(Engine, "id"), "987654321");
-            Post($"api/device/{form.DeviceUuid}/connect-password", """{"connect_password":"from-server"}""");
+            File.WriteAllText(Path.Combine(Root, "id"), "987654321");
+            Post($"api/device/{form.DeviceUuid}/connect-password", new ConnectPasswordUpdate("from-server"));
             form.RefreshButton.PerformClick();
             Until(() => form.DeviceList.Items.Contains("Second - online") && Read("password") == "from-server"
                 && Http.GetStringAsync($"{Url}api/launcher/{other}/company/acme").Result.Contains("987654321"));
@@ -153,25 +156,18 @@ public class LauncherTests
     }
 
     [Fact]
-    public void EnginePasswordStoreReplacesBlankAndAdoptsOnlyNewValues()
+    public void EnginePasswordStoreAdoptsOnlyANewServerValue()
     {
-        var file = Path.Combine(Root, "ZenraLio", "engine-password.txt");
-        EnginePasswordStore.ReadOrCreate();
-        File.WriteAllText(file, " ");
-        var created = EnginePasswordStore.ReadOrCreate();
-        Assert.Equal(14, created.Length);
         Assert.False(EnginePasswordStore.AdoptFromServer(" "));
-        Assert.False(EnginePasswordStore.AdoptFromServer($" {created} "));
+        Assert.False(EnginePasswordStore.AdoptFromServer($" {EnginePasswordStore.ReadOrCreate()} "));
         Assert.True(EnginePasswordStore.AdoptFromServer("next"));
-        Assert.Equal("next", File.ReadAllText(file));
+        Assert.Equal("next", EnginePasswordStore.ReadOrCreate());
     }
 
     [Fact]
     public void CapabilityRenewDateIsAnIsoDateOnly()
     {
-        var options = new JsonSerializerOptions { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower };
-        CapabilityInfo? Parse(string date) => JsonSerializer.Deserialize<CapabilityInfo>($$"""{"renew_date":"{{date}}"}""", options);
-        Assert.Equal("2025-01-31", Parse("2025-01-31")!.RenewDate.ToString());
-        Assert.Throws<JsonException>(() => Parse("2025-01-31T10:00:00"));
+        Assert.Equal("2025-01-31", JsonSerializer.Deserialize<CapabilityInfo>("""{"renew_date":"2025-01-31"}""")!.RenewDate.ToString());
+        Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<CapabilityInfo>("""{"renew_date":"2025-01-31T10:00:00"}"""));
     }
 }

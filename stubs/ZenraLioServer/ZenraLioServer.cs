@@ -9,9 +9,8 @@ namespace ZenraLio.Stubs;
 public class ZenraLioServer
 {
     // Properties go on the wire; fields stay on the server.
-    private class Device
+    private record Device(string DeviceUuid)
     {
-        public string? DeviceUuid { get; set; }
         public string? DisplayName { get; set; }
         public string? CurrentRustDeskId { get; set; }
         public string Token = Guid.NewGuid().ToString("N");
@@ -19,12 +18,7 @@ public class ZenraLioServer
         public DateTime Seen = DateTime.UtcNow;
     }
 
-    private class Company
-    {
-        public string? Name { get; set; }
-        public string? JoinPin { get; set; }
-        public HashSet<string> Members = new();
-    }
+    private record Company(string Name, string JoinPin) { public HashSet<string> Members = new(); }
 
     private record Capability(string DeviceUuid, string CapabilityType, string SponsorCompanyId, string RenewDate);
 
@@ -55,8 +49,7 @@ public class ZenraLioServer
             while (true)
             {
                 HttpListenerContext context;
-                // Stop ends the wait with an exception, and the loop with it.
-                try { context = listener.GetContext(); } catch { return; }
+                try { context = listener.GetContext(); } catch { return; } // Stop ends the wait.
                 (int status, object body) result;
                 lock (capabilities) result = Handle(context.Request);
                 context.Response.StatusCode = result.status;
@@ -87,7 +80,7 @@ public class ZenraLioServer
                 if (!companies.TryGetValue(body["company_id"]!, out var joined)) return (404, $"Unknown company '{body["company_id"]}'.");
                 if (body["join_pin"] != joined.JoinPin) return (200, new { Registered = false, WrongPin = true });
                 var deviceUuid = body["device_uuid"]!;
-                if (!devices.TryGetValue(deviceUuid, out var device)) devices[deviceUuid] = device = new() { DeviceUuid = deviceUuid };
+                if (!devices.TryGetValue(deviceUuid, out var device)) devices[deviceUuid] = device = new(deviceUuid);
                 device.DisplayName = body["display_name"];
                 device.CurrentRustDeskId = body["rustdesk_id"];
                 device.Password ??= body["connect_password"];
@@ -122,7 +115,7 @@ public class ZenraLioServer
         return (404, "No such endpoint.");
     }
 
-    // The device's unexpired capability of that type sponsored by the company; ISO dates compare as text.
+    // ISO dates compare as text.
     private Capability? Find(string companyId, string uuid, string type) => capabilities.FirstOrDefault(c =>
         c.SponsorCompanyId == companyId && c.DeviceUuid == uuid && c.CapabilityType == type && string.CompareOrdinal(c.RenewDate, DateTime.Today.ToString("yyyy-MM-dd")) >= 0);
 }
