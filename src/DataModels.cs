@@ -38,7 +38,6 @@ internal record ConnectPasswordResult(
     [property: JsonPropertyName("connect_password")] string? ConnectPassword
 );
 
-// Names without attributes map to snake_case through the serializer's policy, as above.
 internal record SessionValidationRequest(string ViewerDeviceUuid, string TargetDeviceUuid, string CompanyId);
 
 internal record SessionValidationDecision(bool Allowed, string? Reason);

@@ -39,17 +39,11 @@ internal sealed class MainForm : Form
         return File.ReadAllText(path).Trim();
     }
 
-    // Failures of the server calls are shown; anything else is left to Program's crash handlers.
+    // Server failures are shown; anything else goes to Program's crash handlers.
     private async Task Run(Func<Task> action)
     {
-        try
-        {
-            await action();
-        }
-        catch (Exception ex) when (ex is HttpRequestException or ZenraLioApiException or InvalidOperationException)
-        {
-            StatusLine.Text = ex.Message;
-        }
+        try { await action(); }
+        catch (Exception ex) when (ex is HttpRequestException or ZenraLioApiException or InvalidOperationException) { StatusLine.Text = ex.Message; }
     }
 
     private async Task LoadCompaniesAsync()
@@ -67,7 +61,7 @@ internal sealed class MainForm : Form
         var (companyId, pin) = (CompanyIdBox.Text.Trim(), JoinPinBox.Text.Trim());
         if (companyId == "" || pin == "")
         {
-            StatusLine.Text = "Enter the Company ID and the Join PIN.";
+            StatusLine.Text = "Enter the Company ID and Join PIN.";
             return;
         }
         var result = await api.RegisterDeviceAsync(new DeviceRegistrationRequest(companyId, DeviceUuid,

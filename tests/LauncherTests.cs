@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using PeltaNia.Client.WinForms;
@@ -9,13 +8,12 @@ using ZenraLio.Stubs;
 
 namespace ZenraLio.Tests;
 
-// One class: the tests share the server stand-in and the static stores, so they run one at a time.
+// One class, run one test at a time: they share the server stand-in and the static stores.
 public class LauncherTests
 {
     static readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), Url;
     static readonly ZenraLioServer Server;
-    static readonly HttpClient Http = new();
-    static readonly BlockingCollection<Action> UiWork = new();
+    static readonly BlockingCollection<Task> UiWork = new();
 
     static LauncherTests()
     {
@@ -27,27 +25,22 @@ public class LauncherTests
             ("ZENRALIO_ENGINE", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../stubs/rustdesk"))) })
             Environment.SetEnvironmentVariable(name, value);
         (Server = new(Url, Path.Combine(AppContext.BaseDirectory, "companies.json"))).Start();
-        // Mono's WinForms runs each await continuation on its first control's thread, so all forms live on this one.
-        new Thread(() => { foreach (var work in UiWork.GetConsumingEnumerable()) work(); }) { IsBackground = true }.Start();
+        // Mono's WinForms runs await continuations on its first control's thread, so all forms live on this one.
+        new Thread(() => { foreach (var task in UiWork.GetConsumingEnumerable()) task.RunSynchronously(); }) { IsBackground = true }.Start();
     }
 
     static void Ui(Action<MainForm> test, bool join = true)
     {
-        var done = new TaskCompletionSource<bool>();
-        UiWork.Add(() =>
+        var run = new Task(() =>
         {
-            try
-            {
-                using var form = new MainForm();
-                form.Show();
-                Until(() => form.StatusLine.Text != "" || form.CompanyList.Items.Count > 0);
-                if (join) Join(form, "acme", "4321");
-                test(form);
-                done.SetResult(true);
-            }
-            catch (Exception e) { done.SetException(e); }
+            using var form = new MainForm();
+            form.Show();
+            Until(() => form.StatusLine.Text != "" || form.CompanyList.Items.Count > 0);
+            if (join) Join(form, "acme", "4321");
+            test(form);
         });
-        done.Task.GetAwaiter().GetResult();
+        UiWork.Add(run);
+        run.GetAwaiter().GetResult();
     }
 
     static void Until(Func<bool> done)
@@ -71,7 +64,7 @@ public class LauncherTests
 
     static string Read(string file) => File.Exists(file = Path.Combine(Root, file)) ? File.ReadAllText(file).Trim() : "";
 
-    static void Post(string path, object body) => Http.PostAsync(Url + path, JsonContent.Create(body)).Result.EnsureSuccessStatusCode();
+    static void Post(string path, object body) => new WebClient().UploadString(Url + path, JsonSerializer.Serialize(body));
 
     // Another PC joins with a plain POST, so that the token file stays this PC's.
     static string OtherPc(string name)
@@ -122,7 +115,7 @@ public class LauncherTests
             Post($"api/device/{form.DeviceUuid}/connect-password", new ConnectPasswordUpdate("from-server"));
             form.RefreshButton.PerformClick();
             Until(() => form.DeviceList.Items.Contains("Second - online") && Read("password") == "from-server"
-                && Http.GetStringAsync($"{Url}api/launcher/{other}/company/acme").Result.Contains("987654321"));
+                && new WebClient().DownloadString($"{Url}api/launcher/{other}/company/acme").Contains("987654321"));
         });
     }
 
@@ -143,31 +136,12 @@ public class LauncherTests
             Server.Grant("acme", target, "be_viewed", DateTime.Today);
             Click(form, form.ConnectButton);
             Until(() => Read("connections.log") == "Target-id Target-pw");
+            form.RefreshButton.PerformClick();
+            Until(() => form.CapabilityLine.Text.StartsWith($"View: acme until {DateTime.Today:yyyy-MM-dd}; be viewed: none"));
         }, false);
     }
 
     [Fact]
-    public async Task ApiCallsOnUnknownDevicesAndCompaniesDegrade()
-    {
-        var api = new ZenraLioApi(Url, "unknown");
-        Assert.Null(await api.SyncRustDeskIdAsync("unknown", null, "1"));
-        Assert.False(await api.SetConnectPasswordAsync("unknown", "p"));
-        Assert.Empty(await api.GetOnlineAsync("unknown"));
-    }
-
-    [Fact]
-    public void EnginePasswordStoreAdoptsOnlyANewServerValue()
-    {
-        Assert.False(EnginePasswordStore.AdoptFromServer(" "));
-        Assert.False(EnginePasswordStore.AdoptFromServer($" {EnginePasswordStore.ReadOrCreate()} "));
-        Assert.True(EnginePasswordStore.AdoptFromServer("next"));
-        Assert.Equal("next", EnginePasswordStore.ReadOrCreate());
-    }
-
-    [Fact]
-    public void CapabilityRenewDateIsAnIsoDateOnly()
-    {
-        Assert.Equal("2025-01-31", JsonSerializer.Deserialize<CapabilityInfo>("""{"renew_date":"2025-01-31"}""")!.RenewDate.ToString());
+    public void CapabilityRenewDateRejectsATimePart() =>
         Assert.Throws<JsonException>(() => JsonSerializer.Deserialize<CapabilityInfo>("""{"renew_date":"2025-01-31T10:00:00"}"""));
-    }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the ZenraLio server: the endpoints that ZenraLioApi calls, in memory, over HttpListener.
-// Capabilities are the company's paid sponsorship: only a test's own Grant call sets one.
+// Capabilities are the company's paid sponsorship: only a test's own Grant sets one.
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -37,14 +37,14 @@ public class ZenraLioServer
     public static void Main(string[] args)
     {
         new ZenraLioServer(args.FirstOrDefault() ?? "http://localhost:5080/",
-            args.ElementAtOrDefault(1) ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "companies.json")).Start();
+            args.ElementAtOrDefault(1) ?? Path.Combine(AppContext.BaseDirectory, "companies.json")).Start();
         Thread.Sleep(Timeout.Infinite);
     }
 
     public void Start()
     {
         listener.Start();
-        new Thread(() =>
+        Task.Run(() =>
         {
             while (true)
             {
@@ -55,7 +55,7 @@ public class ZenraLioServer
                 context.Response.StatusCode = result.status;
                 context.Response.Close(Encoding.UTF8.GetBytes(result.body as string ?? JsonSerializer.Serialize(result.body, Json)), false);
             }
-        }) { IsBackground = true }.Start();
+        });
     }
 
     public void Stop() => listener.Stop();
@@ -115,7 +115,6 @@ public class ZenraLioServer
         return (404, "No such endpoint.");
     }
 
-    // ISO dates compare as text.
     private Capability? Find(string companyId, string uuid, string type) => capabilities.FirstOrDefault(c =>
-        c.SponsorCompanyId == companyId && c.DeviceUuid == uuid && c.CapabilityType == type && string.CompareOrdinal(c.RenewDate, DateTime.Today.ToString("yyyy-MM-dd")) >= 0);
+        c.SponsorCompanyId == companyId && c.DeviceUuid == uuid && c.CapabilityType == type && DateTime.Parse(c.RenewDate) >= DateTime.Today);
 }
