@@ -1,6 +1,5 @@
 namespace PeltaNia.Client.WinForms;
 
-/// <summary>The per-PC token that the server hands out on register.</summary>
 internal static class DeviceTokenStore
 {
     private static readonly string TokenPath = Path.Combine(

@@ -3,7 +3,6 @@ using System.Diagnostics;
 
 namespace PeltaNia.Client.WinForms;
 
-/// <summary>Drives the RustDesk engine's command line.</summary>
 internal static class EngineSetup
 {
     private static readonly string EnginePath = Environment.GetEnvironmentVariable("ZENRALIO_ENGINE") ?? Path.Combine(

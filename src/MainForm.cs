@@ -1,6 +1,5 @@
 namespace PeltaNia.Client.WinForms;
 
-/// <summary>The launcher window; its controls are built in code.</summary>
 internal sealed class MainForm : Form
 {
     internal readonly string DeviceUuid = LoadDeviceUuid();
@@ -95,7 +94,7 @@ internal sealed class MainForm : Form
     private static string Describe(CapabilityInfo? capability) =>
         capability == null ? "none" : $"{capability.SponsorCompanyId} until {capability.RenewDate}";
 
-    // The server's connect password wins; the engine gets it through the elevated setup.
+    // The server's password wins; the elevated setup gives it to the engine.
     private void Adopt(string? password)
     {
         if (EnginePasswordStore.AdoptFromServer(password ?? "") && !EngineSetup.RelaunchElevated(password!.Trim()))
@@ -115,7 +114,7 @@ internal sealed class MainForm : Form
         if (!decision.Allowed)
             StatusLine.Text = "Not allowed: " + decision.Reason;
         else if (target.CurrentRustDeskId == null || await api.GetConnectPasswordAsync(target.DeviceUuid) is not { } password)
-            StatusLine.Text = $"{target.DisplayName} has no engine ID or connect password yet.";
+            StatusLine.Text = "No engine ID or connect password yet.";
         else
         {
             EngineSetup.Connect(target.CurrentRustDeskId, password);

@@ -1,4 +1,4 @@
-// Stand-in for the ApplicationConfiguration that the .NET 6+ Windows Forms SDK generates; net48 lacks it.
+// Stand-in for what the .NET 6+ Windows Forms SDK generates; net48 lacks it.
 namespace PeltaNia.Client.WinForms;
 
 internal static class ApplicationConfiguration

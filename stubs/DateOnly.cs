@@ -1,4 +1,4 @@
-// Stand-in for System.DateOnly, which net48 lacks: a date without time, read and written as yyyy-MM-dd only.
+// Stand-in for System.DateOnly (net48 lacks it): a date, read and written as yyyy-MM-dd only.
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;

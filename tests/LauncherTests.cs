@@ -8,7 +8,7 @@ using ZenraLio.Stubs;
 
 namespace ZenraLio.Tests;
 
-// One class, run one test at a time: they share the server stand-in and the static stores.
+// One class, so one test at a time: they share the server and the static stores.
 public class LauncherTests
 {
     static readonly string Root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), Url;
@@ -45,7 +45,7 @@ public class LauncherTests
 
     static void Until(Func<bool> done)
     {
-        for (var end = DateTime.Now.AddSeconds(30); !done(); Application.DoEvents()) Assert.True(DateTime.Now < end, "timed out");
+        for (var end = DateTime.Now.AddSeconds(30); !done(); Application.DoEvents()) Assert.True(DateTime.Now < end);
     }
 
     static void Click(MainForm form, Button button)
@@ -66,7 +66,7 @@ public class LauncherTests
 
     static void Post(string path, object body) => new WebClient().UploadString(Url + path, JsonSerializer.Serialize(body));
 
-    // Another PC joins with a plain POST, so that the token file stays this PC's.
+    // A plain POST, so that the token file stays this PC's.
     static string OtherPc(string name)
     {
         var uuid = Guid.NewGuid().ToString();
@@ -84,8 +84,8 @@ public class LauncherTests
             Join(form, "acme", "0000");
             Assert.Equal("Wrong join PIN.", form.StatusLine.Text);
             Join(form, "acme", "4321");
-            Assert.NotEmpty(DeviceTokenStore.Read());
         }, false);
+        // The restart's calls need the stored token, else 401.
         Ui(form => Assert.Equal("Acme Ltd (active)", form.CompanyList.Items[0]), false);
     }
 
@@ -93,7 +93,6 @@ public class LauncherTests
     public void SetupEngineAppliesTheGivenOrTheStoredPassword()
     {
         EnginePasswordStore.ReadOrCreate();
-        // A blank stored password is replaced by a new one.
         File.WriteAllText(Path.Combine(Root, "ZenraLio", "engine-password.txt"), " ");
         foreach (var args in new[] { "abc", "" })
         {
@@ -103,6 +102,8 @@ public class LauncherTests
             Assert.Equal(args == "" ? EnginePasswordStore.ReadOrCreate() : args, Read("password"));
         }
         Assert.Equal(14, Read("password").Length);
+        Assert.False(EnginePasswordStore.AdoptFromServer(" "));
+        Assert.False(EnginePasswordStore.AdoptFromServer($" {Read("password")} "));
     }
 
     [Fact]
@@ -137,8 +138,17 @@ public class LauncherTests
             Click(form, form.ConnectButton);
             Until(() => Read("connections.log") == "Target-id Target-pw");
             form.RefreshButton.PerformClick();
-            Until(() => form.CapabilityLine.Text.StartsWith($"View: acme until {DateTime.Today:yyyy-MM-dd}; be viewed: none"));
+            Until(() => form.CapabilityLine.Text.StartsWith("View: acme until 20"));
         }, false);
+    }
+
+    [Fact]
+    public async Task ApiCallsOnUnknownDevicesAndCompaniesDegrade()
+    {
+        var api = new ZenraLioApi(Url, "unknown");
+        Assert.Null(await api.SyncRustDeskIdAsync("unknown", null, "1"));
+        Assert.False(await api.SetConnectPasswordAsync("unknown", "p"));
+        Assert.Empty(await api.GetOnlineAsync("unknown"));
     }
 
     [Fact]

@@ -8,7 +8,7 @@ namespace ZenraLio.Stubs;
 
 public class ZenraLioServer
 {
-    // Properties go on the wire; fields stay on the server.
+    // Properties go on the wire, fields stay here.
     private record Device(string DeviceUuid)
     {
         public string? DisplayName { get; set; }
