@@ -27,7 +27,7 @@ internal static class EngineSetup
         catch (Win32Exception) { return false; }
     }
 
-    public static string? GetId() => Run("--get-id", out var output) == 0 && output.Trim() != "" ? output.Trim() : null;
+    public static string? GetId() => Run("--get-id", out var output) == 0 && output.Trim() is { Length: > 0 } id ? id : null;
 
     public static void Connect(string rustDeskId, string password) =>
         Process.Start(new ProcessStartInfo(EnginePath, $"--connect {rustDeskId} --password \"{password}\"") { UseShellExecute = false })?.Dispose();

@@ -99,7 +99,7 @@ public class ZenraLioServer
             case (_, [_, "device", var uuid, _]) when !devices.ContainsKey(uuid):
                 return (404, "Unknown device.");
             case (_, [_, _, var uuid, "connect-password"]):
-                if (text.Length > 0) devices[uuid].Password = body["connect_password"];
+                if (request.HttpMethod == "POST") devices[uuid].Password = body["connect_password"];
                 return (200, new { ConnectPassword = devices[uuid].Password });
             case ("POST", [_, _, var uuid, "rustdesk-id"]):
                 devices[uuid].CurrentRustDeskId = body["new_id"];
